@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace caltevia.empower.DataClient.Plugins.Contracts
+{
+    public interface IPluginPathsProvider
+    {
+        IEnumerable<string> GetAllPluginPaths();
+    }
+}
