@@ -1,6 +1,3 @@
-using caltevia.Common.Core.Logging;
-using caltevia.empower.DataClient.Plugins.Contracts.Logging;
-using caltevia.empower.DataClient.Plugins.Contracts.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,24 +104,6 @@ namespace caltevia.empower.DataClient.Plugins.Host.Tests
             {
                 Directory.Move(pluginsDirectory + ".hidden", pluginsDirectory);
             }
-        }
-
-        private class RecordingLog : ILogWrapper
-        {
-            public List<string> Errors { get; } = new List<string>();
-
-            public void Trace(string message) { }
-            public void Warn(string message) { }
-            public void Error(string message) => Errors.Add(message);
-            public void Error(Exception exception) => Errors.Add(exception.ToString());
-        }
-
-        private class PluginLogger : MarshalByRefObject, IPluginLogger
-        {
-        }
-
-        private class PluginServices : MarshalByRefObject, IPluginServiceProvider
-        {
         }
     }
 }
