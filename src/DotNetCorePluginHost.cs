@@ -134,6 +134,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 {
                     _logWrapper.Trace(
                         $"An instance of the plugin with the assembly name {assemblyName} could not be created.");
+                    pluginLoader.Dispose();
                     return null;
                 }
 
@@ -148,8 +149,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 var pluginLogger = _createPluginLogger.Invoke(plugin.DisplayName);
 
                 // Registration happens before initialization, so a plugin whose Initialize reports
-                // failure stays in both lookups and a later RegisterPlugin call returns it as
-                // registered.
+                // failure is removed from both lookups again.
                 if(await plugin.Initialize(pluginLogger, _pluginServiceProvider).Complete())
                 {
                     return plugin;
@@ -157,6 +157,9 @@ namespace caltevia.empower.DataClient.Plugins.Host
 
                 _logWrapper.Trace(
                     $"The plugin with the assembly name {assemblyName} could not be initialized.");
+                _availablePluginsById.Remove(plugin.Id);
+                _availablePluginsByAssemblyName.Remove(assemblyName);
+                pluginLoader.Dispose();
                 return null;
             }
             catch (Exception ex)

@@ -111,7 +111,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 var allPluginPaths = await _allPathsTask.Value;
 
                 // Locate plugin path
-                var pluginPath = allPluginPaths?.FirstOrDefault(x => x.EndsWith($"{assemblyName}.dll", StringComparison.InvariantCultureIgnoreCase));
+                var pluginPath = allPluginPaths?.FirstOrDefault(x => string.Equals(Path.GetFileName(x), $"{assemblyName}.dll", StringComparison.InvariantCultureIgnoreCase));
                 if (string.IsNullOrWhiteSpace(pluginPath))
                 {
                     _logger.Trace($"No installed plugin found with assembly name {assemblyName}");
@@ -135,6 +135,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 if (!InitializeContext(appDomain))
                 {
                     _logger.Warn($"Failed creating plugin context");
+                    AppDomain.Unload(appDomain);
                     return null;
                 }
 
@@ -143,6 +144,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 if (pluginLoader == null)
                 {
                     _logger.Warn($"Failed instantiating plugin loader");
+                    AppDomain.Unload(appDomain);
                     return null;
                 }
 
@@ -150,10 +152,11 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 if (plugin == null)
                 {
                     _logger.Trace($"Installed plugin with assembly name {assemblyName} is not an instance of IPlugin, returning null");
+                    AppDomain.Unload(appDomain);
                     return null;
                 }
-                // Both maps are filled before initialization, so a plugin whose initialization
-                // fails stays registered and a later call returns it.
+                // Both maps are filled before initialization; a plugin whose initialization
+                // fails is removed from them again and its domain unloaded.
                 _availablePlugins.Add(plugin.Id, plugin);
                 _availablePluginsByAssemblyName.Add(assemblyName, plugin);
 
@@ -170,6 +173,10 @@ namespace caltevia.empower.DataClient.Plugins.Host
                     return plugin;
 
                 _logger.Trace($"Initializing installed plugin with assembly name {assemblyName} failed, returning null");
+                _availablePlugins.Remove(plugin.Id);
+                _availablePluginsByAssemblyName.Remove(assemblyName);
+                _sponsor.Unregister((MarshalByRefObject)plugin);
+                AppDomain.Unload(appDomain);
                 return null;
             }
             catch (Exception ex)

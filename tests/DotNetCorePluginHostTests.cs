@@ -65,15 +65,15 @@ namespace caltevia.empower.DataClient.Plugins.Host.Tests
         }
 
         [Fact]
-        public async Task RegisterPlugin_AnswersNullWhenInitializationFailsAndKeepsThePluginRegistered()
+        public async Task RegisterPlugin_AnswersNullWhenInitializationFailsAndDropsThePlugin()
         {
             var host = CreateHost();
 
             Assert.Null(await host.RegisterPlugin("FailingPlugin"));
 
-            var plugin = host.GetPluginById("FailingPlugin");
-            Assert.NotNull(plugin);
-            Assert.Same(plugin, await host.RegisterPlugin("FailingPlugin"));
+            Assert.Null(host.GetPluginById("FailingPlugin"));
+            Assert.Null(host.GetPluginByAssemblyName("FailingPlugin"));
+            Assert.Null(await host.RegisterPlugin("FailingPlugin"));
         }
 
         [Fact]

@@ -44,19 +44,21 @@ namespace caltevia.empower.DataClient.Plugins.Host.Tests
             {
                 Assert.Null(await host.RegisterPlugin("NotInstalled"));
                 Assert.Null(host.GetPluginByAssemblyName("NotInstalled"));
+                // Only the whole file name counts, not a suffix of SamplePlugin.dll.
+                Assert.Null(await host.RegisterPlugin("amplePlugin"));
             }
         }
 
         [Fact]
-        public async Task RegisterPlugin_AnswersNullWhenInitializationFailsAndKeepsThePluginRegistered()
+        public async Task RegisterPlugin_AnswersNullWhenInitializationFailsAndDropsThePlugin()
         {
             using (var host = CreateHost())
             {
                 Assert.Null(await host.RegisterPlugin("FailingPlugin"));
 
-                var plugin = host.GetPluginById("FailingPlugin");
-                Assert.NotNull(plugin);
-                Assert.Same(plugin, await host.RegisterPlugin("FailingPlugin"));
+                Assert.Null(host.GetPluginById("FailingPlugin"));
+                Assert.Null(host.GetPluginByAssemblyName("FailingPlugin"));
+                Assert.Null(await host.RegisterPlugin("FailingPlugin"));
             }
         }
 
