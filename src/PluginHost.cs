@@ -3,6 +3,7 @@ using caltevia.empower.DataClient.Plugins.Contracts;
 using caltevia.empower.DataClient.Plugins.Contracts.Logging;
 using caltevia.empower.DataClient.Plugins.Contracts.Services;
 using caltevia.empower.DataClient.Plugins.Loader;
+using caltevia.empower.DataClient.Plugins.Shared.Context;
 using caltevia.empower.DataClient.Plugins.Shared.Tasks;
 using System;
 using System.Collections.Generic;
@@ -233,7 +234,7 @@ namespace caltevia.empower.DataClient.Plugins.Host
 
             var names = new List<string>
             {
-                typeof(empower.DataClient.Plugins.Shared.Context.ContextInterceptor).Module.Name,
+                typeof(ContextInterceptor).Module.Name,
                 typeof(PluginLoader).Module.Name,
                 typeof(ContextInterceptorLoader).Module.Name
             };
