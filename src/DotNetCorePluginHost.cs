@@ -70,15 +70,15 @@ namespace caltevia.empower.DataClient.Plugins.Host
 
                 // Add-ons are looked up in a "plugins" folder next to the host's own assembly, not
                 // the process working directory.
-                var pluginHostAssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                if (pluginHostAssemblyPath == null)
+                var pluginHostDirectoryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (pluginHostDirectoryPath == null)
                 {
                     _logWrapper.Trace(
                         $"Installation path could not be found. Plugin {assemblyName} could not be registered.");
                     return null;
                 }
 
-                var pluginDirectoryPath = Path.Combine(pluginHostAssemblyPath, "plugins");
+                var pluginDirectoryPath = Path.Combine(pluginHostDirectoryPath, "plugins");
                 if (!Directory.Exists(pluginDirectoryPath))
                 {
                     _logWrapper.Trace(
@@ -110,19 +110,19 @@ namespace caltevia.empower.DataClient.Plugins.Host
                 var pluginLoader = PluginLoader.CreateFromAssemblyFile(
                         pluginAssemblyPath,
                         typeof(IPlugin).Assembly.GetTypes());
-                var pluginType = pluginLoader.LoadDefaultAssembly().GetTypes()
+                var pluginTypes = pluginLoader.LoadDefaultAssembly().GetTypes()
                     .Where(t => (typeof(IPlugin).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract))
                     .ToList();
 
                 // More than one implementation is only logged; the first type returned by
                 // reflection is used, and that order is not defined.
-                if (pluginType.Count() > 1)
+                if (pluginTypes.Count() > 1)
                 {
                     _logWrapper.Error(
                         $"A plugin assembly has to define only one plugin. The plugin assembly {assemblyName} contains more than one plugin implementation!");
                 }
 
-                var type = pluginType.FirstOrDefault();
+                var type = pluginTypes.FirstOrDefault();
 
                 IPlugin plugin = null;
                 if (type != null)
